@@ -51,6 +51,17 @@ namespace TestSpMikeCtrl {
         /// </summary>
         private SpeechMikeHotKeys _hotKeys;
 
+        public SpeechMikeServer(
+           SpeechMikeControlClass spMikeCtrl,
+           IUserLoggable logger,
+           int portNum)
+           : base(portNum, logger)
+        {
+            _SpMikeCtrl = spMikeCtrl;
+            _hotKeys = new SpeechMikeHotKeys(logger);
+            _SpMikeCtrl.DeviceButton += new DeviceButtonEventHandler(onDeviceButton);
+        }
+
         /// <summary>
         /// Called when a user logs in to the SpeechMike server.
         /// </summary>
