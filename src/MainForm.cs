@@ -156,6 +156,18 @@ namespace TestSpMikeCtrl
             FillComboBoxItems();
       }
 
+      void SetSpMikeCtrlEventHandlers()
+      {
+         _SpMikeCtrl.DeviceConnected       += new DeviceConnectedEventHandler(onDeviceConnected);
+         _SpMikeCtrl.DeviceDisconnected    += new DeviceDisconnectedEventHandler(onDeviceDisconnected);
+         _SpMikeCtrl.DeviceButton          += new DeviceButtonEventHandler(onDeviceButton);
+         _SpMikeCtrl.BarcodeScanned        += new BarcodeScannedEventHandler(onBarcodeScanned);
+         _SpMikeCtrl.DockStatusChanged     += new DockStatusChangedEventHandler(onDockStatusChanged);
+         _SpMikeCtrl.USBGap                += new USBGapEventHandler(onUSBGap);
+         _SpMikeCtrl.BatteryStatusChanged  += new BatteryStatusChangedEventHandler(onBatteryStatusChanged);
+         _SpMikeCtrl.WirelessStatusChanged += new WirelessStatusChangedEventHandler(onWirelessStatusChanged);
+      }
+
       void FillComboBoxItems()
       {
         FillComboBoxFromEnum(_cmbCurrDevID,                 typeof(spmDeviceID));
