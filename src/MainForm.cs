@@ -280,7 +280,7 @@ namespace TestSpMikeCtrl
          if (_txtLog.InvokeRequired)
          {
             SetTextCallback d = AppendLog;
-            this.Invoke(d, new object[] { message });
+            _txtLog.Invoke(d, new object[] { message });
          }
          else
          {
