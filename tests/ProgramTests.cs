@@ -207,7 +207,7 @@ namespace TestSpMikeCtrl.Tests
 
       private static string[] HotKeySlots()
       {
-         object server = typeof(MainForm).Assembly.GetType("TestSpMikeCtrl.Program").GetField("_SpeechMikeServer").GetValue(null);
+         object server = RunningProgram.Server;
          object hotKeys = server.GetType().GetField("_hotKeys", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
          return (string[])hotKeys.GetType().GetField("_buttonMaps").GetValue(hotKeys);
       }

@@ -75,14 +75,26 @@ namespace TestSpMikeCtrl.Tests
          Console.SetIn(_input);
          Console.SetOut(Output);
          MainForm.Instance = null;
-         MethodInfo main = typeof(MainForm).Assembly.GetType("TestSpMikeCtrl.Program")
-            .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+         MethodInfo main = ProgramType.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
          // The last -p wins.
          _uiThread = new Thread(() => main.Invoke(null, new object[] { new[] { "-p1", "-p" + Port } }));
          _uiThread.SetApartmentState(ApartmentState.STA);
          _uiThread.Start();
          WaitForLog("Server using port " + Port);
          StartLog = Log;
+      }
+
+      private static Type ProgramType
+      {
+         get { return typeof(MainForm).Assembly.GetType("TestSpMikeCtrl.Program"); }
+      }
+
+      /// <summary>
+      /// The SpeechMikeServer that Main started.
+      /// </summary>
+      public static object Server
+      {
+         get { return ProgramType.GetField("_SpeechMikeServer").GetValue(null); }
       }
 
       public string Log
@@ -207,8 +219,7 @@ namespace TestSpMikeCtrl.Tests
       public void Dispose()
       {
          _tcp.Close();
-         object server = typeof(MainForm).Assembly.GetType("TestSpMikeCtrl.Program")
-            .GetField("_SpeechMikeServer").GetValue(null);
+         object server = RunningProgram.Server;
          FieldInfo stream = server.GetType().BaseType.GetField("clientStream", BindingFlags.NonPublic | BindingFlags.Instance);
          RunningProgram.WaitUntil(() => stream.GetValue(server) == null, "the client to be let go");
       }
