@@ -74,7 +74,6 @@ namespace TestSpMikeCtrl.Tests
       {
          Console.SetIn(_input);
          Console.SetOut(Output);
-         MainForm.Instance = null;
          MethodInfo main = ProgramType.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
          // The last -p wins.
          _uiThread = new Thread(() => main.Invoke(null, new object[] { new[] { "-p1", "-p" + Port } }));
