@@ -123,7 +123,7 @@ namespace TestSpMikeCtrl
                 {
                     keyPart = "{SPACE}";
                 }
-                else if (key[0] == 'f')
+                else if (key.Length > 0 && key[0] == 'f')
                 {
                     keyPart = "{" + key.ToUpper() + "}";
                 }

@@ -124,11 +124,13 @@ namespace TestSpMikeCtrl.Tests
             client.Validate();
             client.Send("sethk f1=ctrl+a");
             client.Send("sethk EOL=Shift+Alt+F4");
+            client.Send("sethk f4=ctrl+a+");
             client.Sync();
          }
 
          string[] slots = HotKeySlots();
          Assert.Equal("^a", slots[0]);
+         Assert.Equal("^a", slots[3]);
          Assert.Equal("+%{F4}", slots[4]);
       }
 
