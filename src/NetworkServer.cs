@@ -120,6 +120,9 @@ namespace TestSpMikeCtrl
                   }
                   else
                   {
+                     // Assigned before the thread starts, so that the check above already refuses
+                     // the next client and a subclass can reply with writeMessage during login.
+                     clientStream = client.GetStream();
                      //create a thread to handle communication
                      //with connected client
                      Thread clientThread = new Thread(new ParameterizedThreadStart(HandleClientComm));
@@ -144,9 +147,6 @@ namespace TestSpMikeCtrl
          private void HandleClientComm(object client)
          {
             TcpClient tcpClient = (TcpClient)client;
-            // Assigned before handleLogin so that a subclass can already reply with writeMessage
-            // during login.
-            clientStream = tcpClient.GetStream();
             this.handleLogin();
 
             StreamReader sr = new StreamReader(clientStream);  // we could do this with byte[], but this is easier
