@@ -147,30 +147,38 @@ namespace TestSpMikeCtrl
          private void HandleClientComm(object client)
          {
             TcpClient tcpClient = (TcpClient)client;
-            this.handleLogin();
-
-            StreamReader sr = new StreamReader(clientStream);  // we could do this with byte[], but this is easier
-            while (true)
+            try
             {
-               // Call the virtual function.
-               string line;
-               try
+               this.handleLogin();
+
+               StreamReader sr = new StreamReader(clientStream);  // we could do this with byte[], but this is easier
+               while (true)
                {
-                  // ReadLine accepts both \n and \r\n endings; it throws if kill() closes the
-                  // stream and returns null on a normal disconnect, and either one ends the loop.
-                  line = sr.ReadLine();
+                  // Call the virtual function.
+                  string line;
+                  try
+                  {
+                     // ReadLine accepts both \n and \r\n endings; it throws if kill() closes the
+                     // stream and returns null on a normal disconnect, and either one ends the loop.
+                     line = sr.ReadLine();
+                  }
+                  catch (Exception)
+                  {
+                     break;
+                  }
+                  if (line == null)
+                  {
+                     _logger.AppendLog("The ListenUp client disconnected.");
+                     break;
+                  }
+                  string cleanLine = line.Trim();
+                  handleRequest(cleanLine);
                }
-               catch (Exception)
-               {
-                  break;
-               }
-               if (line == null)
-               {
-                  _logger.AppendLog("The ListenUp client disconnected.");
-                  break;
-               }
-               string cleanLine = line.Trim();
-               handleRequest(cleanLine);
+            }
+            catch (Exception)
+            {
+               // A handler that throws, as a reply written to a client that has gone does, ends
+               // the session like a disconnect.
             }
 
             tcpClient.Close();

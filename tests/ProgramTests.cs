@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
 using PIA.SpMikeCtrl;
 using Xunit;
 
@@ -55,6 +56,20 @@ namespace TestSpMikeCtrl.Tests
             Assert.Matches("^challenge [0-9A-F]{32}$", challenge);
          }
          _program.WaitForLog("The ListenUp client disconnected.");
+
+         // A client that resets its connection while the window is busy, so before its login lines
+         // are written, ends only its own session; the next one's first log line waits for that end.
+         int logins = Regex.Matches(_program.Log, "logged in").Count;
+         _program.OnUiThread(() => new TcpClient("127.0.0.1", _program.Port) { LingerState = new LingerOption(true, 0) }.Close());
+         RunningProgram.WaitUntil(() => Regex.Matches(_program.Log, "logged in").Count > logins, "the client that left");
+         Control log = MainForm.Instance.Controls["_txtLog"];
+         EventHandler holdNext = null;
+         holdNext = (sender, e) =>
+         {
+            log.TextChanged -= holdNext;
+            RecorderClient.WaitUntilServerFree();
+         };
+         _program.OnUiThread(() => log.TextChanged += holdNext);
 
          using (RecorderClient next = new RecorderClient(_program))
          {

@@ -218,6 +218,11 @@ namespace TestSpMikeCtrl.Tests
       public void Dispose()
       {
          _tcp.Close();
+         WaitUntilServerFree();
+      }
+
+      public static void WaitUntilServerFree()
+      {
          object server = RunningProgram.Server;
          FieldInfo stream = server.GetType().BaseType.GetField("clientStream", BindingFlags.NonPublic | BindingFlags.Instance);
          RunningProgram.WaitUntil(() => stream.GetValue(server) == null, "the client to be let go");
