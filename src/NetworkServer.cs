@@ -194,8 +194,9 @@ namespace TestSpMikeCtrl
       public void kill()
       {
          _killing = true;
-         if (clientStream != null)
-            clientStream.Close();
+         NetworkStream stream = clientStream;
+         if (stream != null)
+            stream.Close();
          this.tcpListener.Stop();
         }
 
@@ -221,13 +222,15 @@ namespace TestSpMikeCtrl
         /// </summary>
         public void writeMessage(String message)
         {
-            if (clientStream != null)
+            // Read once, since the client's thread may reset the field at any time.
+            NetworkStream stream = clientStream;
+            if (stream != null)
             {
                 ASCIIEncoding encoder = new ASCIIEncoding();
                 byte[] buffer = encoder.GetBytes(message + "\n");
 
-                clientStream.Write(buffer, 0, buffer.Length);
-                clientStream.Flush();
+                stream.Write(buffer, 0, buffer.Length);
+                stream.Flush();
             }
         }
 
