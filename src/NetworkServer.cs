@@ -89,6 +89,7 @@ namespace TestSpMikeCtrl
               clientStream.Write(buffer, 0, buffer.Length);
               clientStream.Flush();
               Thread.Sleep(3000);
+              client.Close();
            }
            catch (Exception e) {
               MessageBox.Show("Could not fake ListenUp server. Caught: " + e);
