@@ -385,7 +385,7 @@ namespace TestSpMikeCtrl
                return;
             }
 
-            spmDeviceID   enDeviceID     = (spmDeviceID) Enum.GetValues(typeof(spmDeviceID)).GetValue(_cmbCurrDevID.SelectedIndex);
+            spmDeviceID   enDeviceID     = (spmDeviceID) _cmbCurrDevID.SelectedItem;
 
             if (!_cmbCurrDevID.Items.Contains(enDeviceID))
                _CurrentInstanceId = Convert.ToInt32(_cmbCurrDevID.Text);
