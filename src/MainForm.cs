@@ -291,7 +291,7 @@ namespace TestSpMikeCtrl
 
             _txtLog.AppendText(message);
             // Sent straight to the text box's window handle right after each append.
-            WinApi.SendMessage(_txtLog.Handle, 0x115, (IntPtr)7, IntPtr.Zero);
+            WinApi.SendMessage(_txtLog.Handle, WinApi.WM_VSCROLL, (IntPtr)WinApi.SB_BOTTOM, IntPtr.Zero);
          }
       }
 
@@ -314,9 +314,9 @@ namespace TestSpMikeCtrl
                ((ComboBox)ctrl).SelectedIndex = -1;
             // To support controls grouped inside containers.
             else if (ctrl is GroupBox)
-               ResetUI((GroupBox)ctrl);
+               ResetUI(ctrl);
             else if (ctrl is Panel)
-               ResetUI((Panel)ctrl);
+               ResetUI(ctrl);
 
             if (ctrl.Tag != null && ctrl.Tag is Button)
                ((Button)ctrl.Tag).Enabled = false;
