@@ -69,7 +69,7 @@ namespace TestSpMikeCtrl {
         {
             // The version line is written before the challenge, so the client reads it first on
             // every login.
-            writeMessage("VERSION 1.5");
+            writeMessage(CMD_VERSION + " " + Program.VERSION);
             // Each login starts unvalidated, so a reconnecting client must answer the new
             // challenge before buttons or hotkeys take effect.
             _validated = false;
@@ -244,7 +244,7 @@ namespace TestSpMikeCtrl {
                     str = CMD_EOL_OFF;
                     // End-of-letter release both sends its command and fires hotkey slot 4, so
                     // this button has a text command and a configurable action.
-                    _hotKeys.handleButton(4);
+                    _hotKeys.handleButton(SpeechMikeHotKeys.MAPPED_BUTTON_EOL);
                     break;
                 case spmControlDeviceEvent.spmRewindEvent:
                     str = CMD_FAST_REWIND_ON;
@@ -267,16 +267,16 @@ namespace TestSpMikeCtrl {
                     // Hotkey slots 0 to 3 are the pressed and released events of the direct play
                     // and direct record buttons, in that order; the slot numbers must match those
                     // used when mappings are added.
-                    _hotKeys.handleButton(0);
+                    _hotKeys.handleButton(SpeechMikeHotKeys.MAPPED_BUTTON_F1);
                     break;
                 case spmControlDeviceEvent.spmDirectPlayEventReleased:
-                    _hotKeys.handleButton(1);
+                    _hotKeys.handleButton(SpeechMikeHotKeys.MAPPED_BUTTON_F2);
                     break;
                 case spmControlDeviceEvent.spmDirectRecordEventPressed:
-                    _hotKeys.handleButton(2);
+                    _hotKeys.handleButton(SpeechMikeHotKeys.MAPPED_BUTTON_F3);
                     break;
                 case spmControlDeviceEvent.spmDirectRecordEventReleased:
-                    _hotKeys.handleButton(3);
+                    _hotKeys.handleButton(SpeechMikeHotKeys.MAPPED_BUTTON_F4);
                     break;
 
                 // These events are recognised but deliberately produce no command or hotkey.
