@@ -55,65 +55,54 @@ namespace TestSpMikeCtrl
             }
 
          }
+         try
          {
+            try
             {
+               _SpMikeCtrl = new PIA.SpMikeCtrl.SpeechMikeControlClass();
+            }
+            catch (System.Runtime.InteropServices.COMException e)
+            {
+               // The COM error code and exception text are appended to the prompt so
+               // the user can report them.
+               String message = _InstallMessage +
+                  "\nInternal: COM error = " + e.ErrorCode + ", " + e;
+               DialogResult result = MessageBox.Show(message, _InstallCaption, MessageBoxButtons.YesNo);
+               if (result == DialogResult.Yes)
                {
-                  {
-                     try
-                     {
-                        try
-                        {
-                           _SpMikeCtrl = new PIA.SpMikeCtrl.SpeechMikeControlClass();
-                        }
-                        catch (System.Runtime.InteropServices.COMException e)
-                        {
-                           // The COM error code and exception text are appended to the prompt so
-                           // the user can report them.
-                           String message = _InstallMessage +
-                              "\nInternal: COM error = " + e.ErrorCode + ", " + e;
-                           DialogResult result = MessageBox.Show(message, _InstallCaption, MessageBoxButtons.YesNo);
-                           if (result == DialogResult.Yes)
-                           {
-                              new System.Diagnostics.Process();
-                              System.Diagnostics.Process.Start(_InstallURL);
-                           }
-                        }
-                        // Null here means creation failed, so Main simply returns and the process
-                        // ends after the prompt.
-                        if (_SpMikeCtrl != null)
-                        {
-                           MainForm mainForm = new MainForm(_SpMikeCtrl);
-                           mainForm.AppendLog("AdvancedSpeechMikeServer VERSION = " + VERSION_FULL);
-                           mainForm.AppendLog("Compiled for 32 and 64-bit CPUs.");
-
-                           // The control is initialized and activated before the server starts, so
-                           // a connecting client only ever meets a ready device.
-                           _SpMikeCtrl.Initialize(false);
-                           _SpMikeCtrl.Activate();
-                           _SpMikeCtrl.get_NumberOfDevices(spmDeviceType.spmAllDevices);
-                           _SpMikeCtrl.get_NumberOfDevices(spmDeviceType.spmConnectedDevices);
-                           _SpeechMikeServer = new SpeechMikeServer(
-                              _SpMikeCtrl,
-                              mainForm,
-                              portNum);
-                           _SpeechMikeServer.runServer();
-                           // Registered after the server is running, so kill() has a listener to
-                           // stop when the UI thread leaves; Application.Run blocks until the form
-                           // closes.
-                           Application.ThreadExit += new EventHandler(OnThreadExit);
-                           Application.Run(mainForm);
-                        }
-                     }
-                     catch (System.Exception ex)
-                     {
-                        String errMsg = "Please report this error to www.galvotra.example\n\n" + ex;
-                        MessageBox.Show(errMsg, "Error in AdvancedSpeechMikeServer");
-                     }
-
-                  }
-
+                  System.Diagnostics.Process.Start(_InstallURL);
                }
             }
+            // Null here means creation failed, so Main simply returns and the process
+            // ends after the prompt.
+            if (_SpMikeCtrl != null)
+            {
+               MainForm mainForm = new MainForm(_SpMikeCtrl);
+               mainForm.AppendLog("AdvancedSpeechMikeServer VERSION = " + VERSION_FULL);
+               mainForm.AppendLog("Compiled for 32 and 64-bit CPUs.");
+
+               // The control is initialized and activated before the server starts, so
+               // a connecting client only ever meets a ready device.
+               _SpMikeCtrl.Initialize(false);
+               _SpMikeCtrl.Activate();
+               _SpMikeCtrl.get_NumberOfDevices(spmDeviceType.spmAllDevices);
+               _SpMikeCtrl.get_NumberOfDevices(spmDeviceType.spmConnectedDevices);
+               _SpeechMikeServer = new SpeechMikeServer(
+                  _SpMikeCtrl,
+                  mainForm,
+                  portNum);
+               _SpeechMikeServer.runServer();
+               // Registered after the server is running, so kill() has a listener to
+               // stop when the UI thread leaves; Application.Run blocks until the form
+               // closes.
+               Application.ThreadExit += new EventHandler(OnThreadExit);
+               Application.Run(mainForm);
+            }
+         }
+         catch (System.Exception ex)
+         {
+            String errMsg = "Please report this error to www.galvotra.example\n\n" + ex;
+            MessageBox.Show(errMsg, "Error in AdvancedSpeechMikeServer");
          }
       }
    }
